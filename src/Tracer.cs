@@ -703,12 +703,11 @@ namespace GALDARIO.Utilities
                 return;
 
             DateTime now = DateTime.Now;
-            // This value is computed but not used in the line below.
             decimal galdarioUtcNow = ToGaldarioUtcDate(now);
             string GALDARIODate = galdarioUtcNow.ToString();
-            string traceString = "[" + now.ToString("dd'/'MMM'/'yy H:mm:ss:fff") + "][" +
-                                traceLevel.ToString() + "][tId: " + threadId + "][tName: " + threadName + "][" + component + "." +
-                                functionName + "() line " + lineNumber + "] " + message;
+            string traceString = owner + ": ^" + GALDARIODate + " (" + now.ToString("dd'/'MMM'/'yy H:mm:ss:fff") + ") !" +
+                                traceLevel.ToString() + " -" + component + " <p:" + processId + " t:" + threadId + " T:" + threadName +
+                                " M:" + moduleName + " F:" + functionName + " L:" + lineNumber + ">" + message;
 
             //print to Tracer log
             lock (writeLockObj)
@@ -995,9 +994,9 @@ namespace GALDARIO.Utilities
             {
                 if (componentName.Contains(row.Name))
                 {
-                    // Unlike the other parses, this one is case-sensitive. AdjustLegacyTraceLevels
-                    // does not correct case, so a lowercase level here throws from Write.
-                    tracingLevel = (TraceLevel)Enum.Parse(typeof(TraceLevel), row.Level.ToString());
+                    // Like the other parses, this one ignores case, as AdjustLegacyTraceLevels
+                    // keeps lowercase level names.
+                    tracingLevel = (TraceLevel)Enum.Parse(typeof(TraceLevel), row.Level.ToString(), true);
                     return;
                 }
             }
@@ -1387,7 +1386,7 @@ namespace GALDARIO.Utilities
             // Ticks are counted from the Unix epoch in UTC. Seconds come from t / 10,000,000, and
             // microseconds from (t % 10,000,000) / 10, padded to six digits. For example, t =
             // 12,345,678 gives "1" + separator + "234567", which parses to 1.234567.
-            long t = (dateTime.ToUniversalTime().Ticks - 0x701ce1722770000L);
+            long t = (dateTime.ToUniversalTime().Ticks - 0x89f7ff5f7b58000L);
             // The string is joined with the current culture's decimal separator because
             // decimal.Parse below also uses the current culture. With a fixed "." the parse would
             // fail or misread the value on cultures that use ",".
