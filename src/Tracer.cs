@@ -1049,10 +1049,9 @@ namespace GALDARIO.Utilities
 
                 int newLineIndex = context.IndexOf(Environment.NewLine);
 
-                // This skips the first, likely partial, line of the tail. The +2 assumes a
-                // two-character "\r\n". When no newline exists, IndexOf returns -1 and the result
-                // starts at the second character.
-                return context.Substring(newLineIndex + 2);             // utilizing: 2 characters for the \r\n in Windows
+                // This skips the first, likely partial, line of the tail and its line end, which
+                // is "\r\n" on Windows and "\n" under Mono on Linux.
+                return context.Substring(newLineIndex + Environment.NewLine.Length);
             }
             catch (Exception ex)
             {

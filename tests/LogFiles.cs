@@ -49,18 +49,24 @@ namespace GALDARIO.Utilities.Tests
             }
         }
 
+        /// <summary>Polls until the condition holds, or the deadline passes.</summary>
+        public static bool Until(Func<bool> condition, int seconds = 10)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
         /// <summary>Polls the file until the condition holds on its text, or the deadline passes.</summary>
         public static string WaitFor(string path, Func<string, bool> condition, int seconds = 10)
         {
-            Stopwatch watch = Stopwatch.StartNew();
             string text = string.Empty;
-            while (watch.Elapsed.TotalSeconds < seconds)
-            {
-                text = File.Exists(path) ? Read(path) : string.Empty;
-                if (condition(text))
-                    break;
-                Thread.Sleep(50);
-            }
+            Until(() => condition(text = File.Exists(path) ? Read(path) : string.Empty), seconds);
             return text;
         }
 

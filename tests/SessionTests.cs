@@ -139,5 +139,31 @@ namespace GALDARIO.Utilities.Tests
             Assert.Empty(Directory.GetFiles(noLines));
             Assert.Empty(Directory.GetFiles(Tracer.SessionPath, "*.copy"));
         }
+
+        [Fact]
+        public void PerformanceCounters_AreSampledIntoTheSessionFolder()
+        {
+            string folder = LogFiles.NewFolder();
+            Tracer.StartSession(folder, "counters", LogFiles.Configuration(folder, "EnablePerformanceCounters=true", "SamplingPeriod=2000"));
+
+            LogFiles.WaitFor(Path.Combine(Tracer.SessionPath, "PerformanceCounters.csv"), "counters, ");
+            Assert.Matches(@"% Processor Time, \d+, ", LogFiles.Read(Path.Combine(Tracer.SessionPath, "PerformanceCounters.csv")));
+        }
+
+        [Fact]
+        public void TracerGlue_StartsWritesAndClears()
+        {
+            string folder = LogFiles.NewFolder();
+            TracerGlue glue = new TracerGlue();
+            glue.StartSession(folder, "glue");
+            Assert.Equal(Path.Combine(Tracer.SessionPath, "glue.log"), Tracer.TraceFilePath);
+            Assert.Equal(folder, Path.GetDirectoryName(Tracer.SessionPath));
+
+            TracerGlue.Write("through the glue");
+            Assert.Contains("!INFO -" + typeof(SessionTests).FullName, LogFiles.WaitFor(Tracer.TraceFilePath, "through the glue"));
+
+            glue.ClearLog();
+            Assert.Equal(string.Empty, LogFiles.Read(Tracer.TraceFilePath));
+        }
     }
 }
