@@ -37,8 +37,8 @@ namespace GALDARIO.Utilities
 
         private static DataColumn Column<T>(string columnName)
         {
-            // An element missing from the file reads as an empty string, so the instance name of
-            // a counter may be left out.
+            // A value missing from the file reads as its type's default, an empty string for text,
+            // so a counter's instance name may be left out.
             return new DataColumn(columnName, typeof(T)) { DefaultValue = typeof(T) == typeof(string) ? (object)String.Empty : default(T) };
         }
 
