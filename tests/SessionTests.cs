@@ -146,8 +146,8 @@ namespace GALDARIO.Utilities.Tests
             string folder = LogFiles.NewFolder();
             Tracer.StartSession(folder, "counters", LogFiles.Configuration(folder, "EnablePerformanceCounters=true", "SamplingPeriod=2000"));
 
-            LogFiles.WaitFor(Path.Combine(Tracer.SessionPath, "PerformanceCounters.csv"), "counters, ");
-            Assert.Matches(@"% Processor Time, \d+, ", LogFiles.Read(Path.Combine(Tracer.SessionPath, "PerformanceCounters.csv")));
+            string samples = LogFiles.WaitFor(Path.Combine(Tracer.SessionPath, "PerformanceCounters.csv"), "counters, ");
+            Assert.Matches(@"% Processor Time, \d+, ", samples);
         }
 
         [Fact]
