@@ -414,24 +414,29 @@ namespace GALDARIO.Utilities
 
                 while (traces.Count > 0)
                 {
-                    // Only Dequeue is locked. The Count check above is unlocked, which works only
-                    // while this thread is the single consumer.
-                    lock (writeLockObj) { message = traces.Dequeue(); }
+                    // Each message is handled under writeLockObj, which ClearLog and
+                    // RemoveTraceListener take to replace the writer, and the count is checked again
+                    // under it because every StartSession starts another worker on the same queue.
+                    lock (writeLockObj)
+                    {
+                        if (traces.Count == 0) break;
+                        message = traces.Dequeue();
 
-                    // When the writer has been closed, for example by EndSession, this returns and
-                    // ends the worker thread for good. Later Writes only queue messages until
-                    // StartSession creates a new worker.
-                    if (streamWriter == null || streamWriter.BaseStream == null) return;
-                    // The size is checked before each write, so one message can push the file past
-                    // MaxFileSize. Rolling closes and reopens the listener.
-                    if (streamWriter.BaseStream.Length >= (tracerDataSet.TracingOptions[0].MaxFileSize))
-                        RollTraceFile();
+                        // When the writer has been closed, for example by EndSession, this returns and
+                        // ends the worker thread for good. Later Writes only queue messages until
+                        // StartSession creates a new worker.
+                        if (streamWriter == null || streamWriter.BaseStream == null) return;
+                        // The size is checked before each write, so one message can push the file past
+                        // MaxFileSize. Rolling closes and reopens the listener.
+                        if (streamWriter.BaseStream.Length >= (tracerDataSet.TracingOptions[0].MaxFileSize))
+                            RollTraceFile();
 
-                    System.Diagnostics.Trace.WriteLine(message);
-                    // The count is updated only on this thread, apart from WriteExtrnalBlock and
-                    // the header. CurrentLineNumber is the line index of the file currently being
-                    // written.
-                    currentLineNumber += countLines(message);
+                        System.Diagnostics.Trace.WriteLine(message);
+                        // The count is updated only on this thread, apart from WriteExtrnalBlock and
+                        // the header. CurrentLineNumber is the line index of the file currently being
+                        // written.
+                        currentLineNumber += countLines(message);
+                    }
                 }
             }
         }
@@ -785,13 +790,17 @@ namespace GALDARIO.Utilities
 
         public static void ClearLog()
         {
-            // The file is deleted between closing and reopening the writer. AddTraceListener then
-            // creates a new file in Append mode.
+            // The file is deleted between closing and reopening the writer, under writeLockObj so
+            // the worker does not see the closed writer. AddTraceListener then creates a new file
+            // in Append mode.
             if (!initialized)
                 StartSession();
-            RemoveTraceListener();
-            File.Delete(traceFilePath);
-            AddTraceListener();
+            lock (writeLockObj)
+            {
+                RemoveTraceListener();
+                File.Delete(traceFilePath);
+                AddTraceListener();
+            }
         }
 
         #endregion        
@@ -921,7 +930,7 @@ namespace GALDARIO.Utilities
 
         private static void RemoveTraceListener()
         {
-            if (streamWriter != null) streamWriter.Close();
+            lock (writeLockObj) { if (streamWriter != null) streamWriter.Close(); }
 
             // The listener is removed by its fixed name. Adding it again without removal would
             // write every message twice.
@@ -1276,11 +1285,11 @@ namespace GALDARIO.Utilities
                 {                    
                     FileInfo logFile = new FileInfo(file);
                     //Not In Logging Range
-                    if (end < logFile.CreationTime ||start > logFile.LastWriteTime)
+                    if (start > logFile.LastWriteTime)
                         continue;
 
                     //Subset Logging Range
-                    if (end > logFile.CreationTime && start < logFile.LastWriteTime)
+                    if (start < logFile.LastWriteTime)
                     {
                         bool startFound = false;
                         StreamWriter nextLogFile = null;

@@ -42,6 +42,12 @@ namespace GALDARIO.Utilities
             return new DataColumn(columnName, typeof(T)) { DefaultValue = typeof(T) == typeof(string) ? (object)String.Empty : default(T) };
         }
 
+        private static T Read<T>(DataRow row, string columnName)
+        {
+            // ReadXml may store DBNull for a left-out element instead of the column's default.
+            return (T)(row.IsNull(columnName) ? row.Table.Columns[columnName].DefaultValue : row[columnName]);
+        }
+
         /// <summary>
         /// A table whose rows are created as TRow, so ReadXml fills typed rows.
         /// </summary>
@@ -77,48 +83,48 @@ namespace GALDARIO.Utilities
         {
             internal TracingOptionsRow(DataRowBuilder builder) : base(builder) { }
 
-            public string Level { get { return (string)this["Level"]; } set { this["Level"] = value; } }
-            public long MaxFileSize { get { return (long)this["MaxFileSize"]; } }
-            public int NumberOfFiles { get { return (int)this["NumberOfFiles"]; } }
-            public int DeleteLogsOlderThanDays { get { return (int)this["DeleteLogsOlderThanDays"]; } }
-            public bool EnableComponentTracing { get { return (bool)this["EnableComponentTracing"]; } }
-            public bool EnablePerformanceCounters { get { return (bool)this["EnablePerformanceCounters"]; } }
-            public bool EnableRemoteReporting { get { return (bool)this["EnableRemoteReporting"]; } }
-            public bool EnableOcrReporting { get { return (bool)this["EnableOcrReporting"]; } }
+            public string Level { get { return Read<string>(this, "Level"); } set { this["Level"] = value; } }
+            public long MaxFileSize { get { return Read<long>(this, "MaxFileSize"); } }
+            public int NumberOfFiles { get { return Read<int>(this, "NumberOfFiles"); } }
+            public int DeleteLogsOlderThanDays { get { return Read<int>(this, "DeleteLogsOlderThanDays"); } }
+            public bool EnableComponentTracing { get { return Read<bool>(this, "EnableComponentTracing"); } }
+            public bool EnablePerformanceCounters { get { return Read<bool>(this, "EnablePerformanceCounters"); } }
+            public bool EnableRemoteReporting { get { return Read<bool>(this, "EnableRemoteReporting"); } }
+            public bool EnableOcrReporting { get { return Read<bool>(this, "EnableOcrReporting"); } }
         }
 
         public class PerformanceCountersRow : DataRow
         {
             internal PerformanceCountersRow(DataRowBuilder builder) : base(builder) { }
 
-            public string CategoryName { get { return (string)this["CategoryName"]; } }
-            public string CounterName { get { return (string)this["CounterName"]; } }
-            public string InstanceName { get { return (string)this["InstanceName"]; } }
+            public string CategoryName { get { return Read<string>(this, "CategoryName"); } }
+            public string CounterName { get { return Read<string>(this, "CounterName"); } }
+            public string InstanceName { get { return Read<string>(this, "InstanceName"); } }
         }
 
         public class PerformanceCountersOptionsRow : DataRow
         {
             internal PerformanceCountersOptionsRow(DataRowBuilder builder) : base(builder) { }
 
-            public int SamplingPeriod { get { return (int)this["SamplingPeriod"]; } }
-            public int MaxFileSize { get { return (int)this["MaxFileSize"]; } }
+            public int SamplingPeriod { get { return Read<int>(this, "SamplingPeriod"); } }
+            public int MaxFileSize { get { return Read<int>(this, "MaxFileSize"); } }
         }
 
         public class RemoteReportingOptionsRow : DataRow
         {
             internal RemoteReportingOptionsRow(DataRowBuilder builder) : base(builder) { }
 
-            public string IP { get { return (string)this["IP"]; } }
-            public string ReportOverLevel { get { return (string)this["ReportOverLevel"]; } set { this["ReportOverLevel"] = value; } }
-            public int LogContextSize { get { return (int)this["LogContextSize"]; } }
+            public string IP { get { return Read<string>(this, "IP"); } }
+            public string ReportOverLevel { get { return Read<string>(this, "ReportOverLevel"); } set { this["ReportOverLevel"] = value; } }
+            public int LogContextSize { get { return Read<int>(this, "LogContextSize"); } }
         }
 
         public class ComponentTraceDataTableRow : DataRow
         {
             internal ComponentTraceDataTableRow(DataRowBuilder builder) : base(builder) { }
 
-            public string Name { get { return (string)this["Name"]; } }
-            public string Level { get { return (string)this["Level"]; } set { this["Level"] = value; } }
+            public string Name { get { return Read<string>(this, "Name"); } }
+            public string Level { get { return Read<string>(this, "Level"); } set { this["Level"] = value; } }
         }
         #endregion
     }

@@ -91,6 +91,13 @@ namespace GALDARIO.Utilities.Tests
 
             Tracer.ClearLog();
             Assert.Equal(string.Empty, LogFiles.Read(Tracer.TraceFilePath));
+            // Clearing while the worker is still writing must neither end it nor break it.
+            for (int round = 0; round < 5; round++)
+            {
+                for (int i = 0; i < 50; i++)
+                    Tracer.Write(Tracer.TraceLevel.INFO, "round " + round);
+                Tracer.ClearLog();
+            }
             Tracer.Write(Tracer.TraceLevel.INFO, "after clearing");
             LogFiles.WaitFor(Tracer.TraceFilePath, "after clearing");
 
@@ -127,10 +134,14 @@ namespace GALDARIO.Utilities.Tests
             Thread.Sleep(50);
             Tracer.Write(Tracer.TraceLevel.INFO, "in range");
             LogFiles.WaitFor(Tracer.TraceFilePath, "in range");
+            DateTime end = DateTime.Now;
+            Thread.Sleep(50);
+            Tracer.Write(Tracer.TraceLevel.INFO, "after the end");
+            LogFiles.WaitFor(Tracer.TraceFilePath, "after the end");
             string someLines = Directory.CreateDirectory(Path.Combine(folder, "some")).FullName;
             string noLines = Directory.CreateDirectory(Path.Combine(folder, "none")).FullName;
 
-            Tracer.GetLog(someLines, start, DateTime.Now.AddMinutes(1));
+            Tracer.GetLog(someLines, start, end);
             Tracer.GetLog(noLines, start.AddYears(-1), start.AddYears(-1).AddHours(1));
 
             string extract = File.ReadAllText(Directory.GetFiles(someLines).Single());
@@ -144,10 +155,12 @@ namespace GALDARIO.Utilities.Tests
         public void PerformanceCounters_AreSampledIntoTheSessionFolder()
         {
             string folder = LogFiles.NewFolder();
-            Tracer.StartSession(folder, "counters", LogFiles.Configuration(folder, "EnablePerformanceCounters=true", "SamplingPeriod=2000"));
+            // The second row leaves out InstanceName, so it reads the current process.
+            Tracer.StartSession(folder, "counters", LogFiles.Configuration(folder, "EnablePerformanceCounters=true", "SamplingPeriod=2000",
+                "<PerformanceCounters><CategoryName>Process</CategoryName><CounterName>Working Set</CounterName></PerformanceCounters>"));
 
             string samples = LogFiles.WaitFor(Path.Combine(Tracer.SessionPath, "PerformanceCounters.csv"), "counters, ");
-            Assert.Matches(@"% Processor Time, \d+, ", samples);
+            Assert.Matches(@"% Processor Time, \d+, Working Set, \d+, ", samples);
         }
 
         [Fact]
