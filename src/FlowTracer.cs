@@ -168,10 +168,9 @@ namespace GALDARIO.Utilities
                 if (xmlDocument != null)
                     xmlDocument.Save(testFlowFilePath);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Ignore info. Exceptions may occur when save is called
-                // while the xmldocument is written at the same time.
+                Tracer.Write(Tracer.TraceLevel.ERROR, "failed to save the test flow to " + testFlowFilePath, e, "Streaminator");
             }
         }
 
@@ -212,7 +211,7 @@ namespace GALDARIO.Utilities
             traceLevelAttribute.Value = traceLevel.ToString();
             messageElement.Attributes.Append(traceLevelAttribute);
 
-            XmlAttribute textAttribute = xmlDocument.CreateAttribute("path");
+            XmlAttribute textAttribute = xmlDocument.CreateAttribute("fileName");
             textAttribute.Value = fileName;
             messageElement.Attributes.Append(textAttribute);
 
@@ -286,8 +285,8 @@ namespace GALDARIO.Utilities
             textAttribute.Value = result.ToString();
             currentNode.Attributes.Append(textAttribute);
 
-            XmlAttribute attribute_keepExtended = xmlDocument.CreateAttribute("keepExtended");
-            attribute_keepExtended.Value = keepExtended.ToString();
+            XmlAttribute attribute_keepExtended = xmlDocument.CreateAttribute("keepexpanded");
+            attribute_keepExtended.Value = keepExtended.ToString().ToLower();
             currentNode.Attributes.Append(attribute_keepExtended);
 
             SetTimeAttributes(currentNode as XmlElement, "end");
@@ -355,6 +354,9 @@ namespace GALDARIO.Utilities
 
         private void WriteMessage(string message, Action<string> writeAction)
         {
+            // A TracerFormat set after construction replaces the layout.
+            if (regex.ToString() != TracerFormat)
+                regex = new System.Text.RegularExpressions.Regex(TracerFormat, System.Text.RegularExpressions.RegexOptions.Multiline);
             System.Text.RegularExpressions.Match match = this.regex.Match(message);
             if (!match.Success) return;
             string levelString = match.Groups["LEVEL"].Value;

@@ -177,8 +177,7 @@ namespace GALDARIO.Utilities
         /// </summary>
         private static void InitializeRemoteReporting()
         {
-            // These Writes go through the normal path and can queue remote reports themselves,
-            // which this same thread will then send.
+            // These Writes go to the log only: Write reports no message of this thread.
             Write(TraceLevel.INFO, "entered");
             TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = (TracerDataSet.RemoteReportingOptionsRow)tracerDataSet.RemoteReportingOptions.Rows[0];
 
@@ -245,11 +244,14 @@ namespace GALDARIO.Utilities
                 remoteReportEvent.WaitOne();
                 Write(TraceLevel.INFO, "after waiting for report handle");
 
-                // Count and Dequeue here are not under remoteReportLock, while Write enqueues
-                // under that lock from other threads.
+                // Dequeue takes remoteReportLock, as Write does to enqueue from other threads.
                 while (remoteReports.Count > 0)
                 {
-                    RemoteReport report = remoteReports.Dequeue();
+                    RemoteReport report;
+                    lock (remoteReportLock)
+                    {
+                        report = remoteReports.Dequeue();
+                    }
                     Write(TraceLevel.INFO, "dequeued a message");
 
                     // The report is dequeued before this check, so it is lost once reporting has
@@ -334,8 +336,8 @@ namespace GALDARIO.Utilities
                 System.IO.Directory.CreateDirectory(filePath);
 
                 // Session folders are named by local time plus process ID, so concurrent processes
-                // never collide. DeleteOldLogFiles parses this same format.
-                SessionPath = Path.Combine(filePath, DateTime.Now.ToString("MMM-dd HH.mm.ss.fff") + "." + Process.GetCurrentProcess().Id);
+                // never collide. DeleteOldLogFiles parses this same format in the same culture.
+                SessionPath = Path.Combine(filePath, DateTime.Now.ToString("MMM-dd HH.mm.ss.fff", CultureInfo.InvariantCulture) + "." + Process.GetCurrentProcess().Id);
                 
                 System.IO.Directory.CreateDirectory(SessionPath);
                 
@@ -371,13 +373,16 @@ namespace GALDARIO.Utilities
                     initializingThread.Start();
                 }
 
-                // A new worker is started on every call. The previous worker keeps running if its
-                // writer is still open.
-                tracesWorker = new Thread(backgroundTracingWorker);
-                tracesWorker.Name = "Background Tracer Worker";
-                tracesWorker.Priority = ThreadPriority.AboveNormal;
-                tracesWorker.IsBackground = true;
-                tracesWorker.Start();
+                // One worker serves every session: it waits while the writer is closed, so it is
+                // started only on the first call.
+                if (tracesWorker == null)
+                {
+                    tracesWorker = new Thread(backgroundTracingWorker);
+                    tracesWorker.Name = "Background Tracer Worker";
+                    tracesWorker.Priority = ThreadPriority.AboveNormal;
+                    tracesWorker.IsBackground = true;
+                    tracesWorker.Start();
+                }
 
                 // The worker threads are started even when the listener could not be added, and
                 // the exception is thrown afterwards.
@@ -415,17 +420,15 @@ namespace GALDARIO.Utilities
                 while (traces.Count > 0)
                 {
                     // Each message is handled under writeLockObj, which ClearLog and
-                    // RemoveTraceListener take to replace the writer, and the count is checked again
-                    // under it because every StartSession starts another worker on the same queue.
+                    // RemoveTraceListener take to replace the writer.
                     lock (writeLockObj)
                     {
                         if (traces.Count == 0) break;
-                        message = traces.Dequeue();
 
-                        // When the writer has been closed, for example by EndSession, this returns and
-                        // ends the worker thread for good. Later Writes only queue messages until
-                        // StartSession creates a new worker.
-                        if (streamWriter == null || streamWriter.BaseStream == null) return;
+                        // While the writer is closed, for example after EndSession, the messages stay
+                        // queued until a new session or ClearLog opens a writer.
+                        if (streamWriter == null || streamWriter.BaseStream == null) break;
+                        message = traces.Dequeue();
                         // The size is checked before each write, so one message can push the file past
                         // MaxFileSize. Rolling closes and reopens the listener.
                         if (streamWriter.BaseStream.Length >= (tracerDataSet.TracingOptions[0].MaxFileSize))
@@ -595,9 +598,12 @@ namespace GALDARIO.Utilities
             System.Reflection.ParameterInfo[] parametersInfo = new StackTrace().GetFrame(1).GetMethod().GetParameters();
 
 
-            // When the counts differ, nothing at all is written, not even the message.
+            // When the counts differ, the message is written without the parameters.
             if (methodParametersValues.Length != parametersInfo.Length)
+            {
+                Write(traceLevel, message, owner);
                 return;
+            }
 
             string addToMessage = string.Empty;
             for (int i = 0; i < methodParametersValues.Length; i++)
@@ -721,8 +727,9 @@ namespace GALDARIO.Utilities
             }
             tracesWaitHandle.Set();
 
-            //print to remote reporting
-            if (remoteReportingActive)
+            //print to remote reporting, leaving out the reporting thread's own messages, which
+            //would otherwise be reported in an endless loop
+            if (remoteReportingActive && Thread.CurrentThread.Name != "Remote Reporting Worker")
             {
                 TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = (TracerDataSet.RemoteReportingOptionsRow)tracerDataSet.RemoteReportingOptions.Rows[0];
 
@@ -775,9 +782,9 @@ namespace GALDARIO.Utilities
 
             // This writes synchronously and bypasses the queue, so the block can appear before
             // messages that were queued earlier. It also skips the rolling size check.
-            if (streamWriter == null || streamWriter.BaseStream == null) return;
             lock (writeLockObj)
             {
+                if (streamWriter == null || streamWriter.BaseStream == null) return;
                 System.Diagnostics.Trace.WriteLine(message);
                 currentLineNumber += countLines(message);
             }
@@ -947,8 +954,11 @@ namespace GALDARIO.Utilities
                             "        " + DateTime.Now.ToString() + " Application: " + applicationName + " Version: " + version + " Trace Level: " + traceLevel + Environment.NewLine +
                             "        ---------------------------------------------------------------------------------------" + Environment.NewLine;
 
-            System.Diagnostics.Trace.WriteLine(message);
-            currentLineNumber += countLines(message);
+            lock (writeLockObj)
+            {
+                System.Diagnostics.Trace.WriteLine(message);
+                currentLineNumber += countLines(message);
+            }
         }
 
         private static int countLines(string message)
@@ -1055,6 +1065,7 @@ namespace GALDARIO.Utilities
 
                 StreamReader sr = new StreamReader(fs);
                 string context = sr.ReadToEnd();
+                sr.Close();
 
                 int newLineIndex = context.IndexOf(Environment.NewLine);
 
@@ -1376,9 +1387,8 @@ namespace GALDARIO.Utilities
             if (splittedName.Any(s => int.TryParse(s, out stam)))
             {
                 // Numeric dot-parts, such as the roll index, are dropped and fileIndexer is put in
-                // their place. Remove cuts the joined name at the original length minus the
-                // extension and one extra character.
-                sessionFileName = string.Format("{0}.{1}.{2}", string.Join(".", fileInfo.Name.Split('.').Where(s => !int.TryParse(s, out stam)).ToArray()).Remove(fileInfo.Name.Length - fileInfo.Extension.Length - 1), fileIndexer.ToString(), fileInfo.Extension);
+                // their place, before the extension.
+                sessionFileName = string.Format("{0}.{1}.{2}", Path.GetFileNameWithoutExtension(string.Join(".", fileInfo.Name.Split('.').Where(s => !int.TryParse(s, out stam)).ToArray())), fileIndexer.ToString(), fileInfo.Extension);
 
             }
             else

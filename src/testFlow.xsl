@@ -45,7 +45,7 @@
   <xsl:template match="Snapshot">
     <div>
       <span class="time"><xsl:value-of select="@timeString" /></span>
-      <img src="{@path}" alt="{@path}" />
+      <img src="{@fileName}" alt="{@fileName}" />
     </div>
   </xsl:template>
 </xsl:stylesheet>

@@ -44,12 +44,12 @@ namespace GALDARIO.Utilities.Tests
             XElement outer = root.Element("Step");
             Assert.Equal("outer step", (string)outer.Attribute("text"));
             Assert.Equal("Fail", (string)outer.Attribute("stepResult"));
-            Assert.Equal("False", (string)outer.Attribute("keepExtended"));
+            Assert.Equal("false", (string)outer.Attribute("keepexpanded"));
             Assert.Equal("in the outer step", (string)outer.Element("Message").Attribute("text"));
             XElement inner = outer.Element("Step");
             Assert.Equal("Pass", (string)inner.Attribute("stepResult"));
-            Assert.Equal("True", (string)inner.Attribute("keepExtended"));
-            Assert.Equal("bitmaps/shot.png", (string)inner.Element("Snapshot").Attribute("path"));
+            Assert.Equal("true", (string)inner.Attribute("keepexpanded"));
+            Assert.Equal("bitmaps/shot.png", (string)inner.Element("Snapshot").Attribute("fileName"));
             foreach (XElement entry in root.Descendants().Where(e => e.Name != "custom-parameters" && e.Name != "param"))
             {
                 Assert.NotNull(entry.Attribute("line"));

@@ -22,14 +22,17 @@ namespace GALDARIO.Utilities.Tests
             try
             {
                 string folder = LogFiles.NewFolder();
-                Tracer.StartSession(folder, "remote", LogFiles.Configuration(folder, "EnableRemoteReporting=true", "EnableOcrReporting=true", "IP=127.0.0.1", "LogContextSize=300"));
+                Tracer.StartSession(folder, "remote", LogFiles.Configuration(folder, "EnableRemoteReporting=true", "EnableOcrReporting=true", "IP=127.0.0.1", "LogContextSize=300", "Level=DEBUG", "ReportOverLevel=INFO"));
                 Assert.True(LogFiles.Until(() => Tracer.RemoteReportingActive));
 
-                Tracer.Write(Tracer.TraceLevel.WARN, "below the report level");
+                Tracer.Write(Tracer.TraceLevel.DEBUG, "below the report level");
                 Tracer.Write(Tracer.TraceLevel.ERROR, "reported error");
                 Assert.True(LogFiles.Until(() => output.ToString().Contains("reported error")));
                 Assert.Contains("Ping", output.ToString());
-                Assert.DoesNotContain("Report WARN", output.ToString());
+                Assert.DoesNotContain("Report DEBUG", output.ToString());
+                // The reporting thread's own INFO lines are logged but not reported.
+                Assert.DoesNotContain("report handle (log context", output.ToString());
+                Assert.Contains("report handle", LogFiles.Read(Tracer.TraceFilePath));
                 string firstLine = Regex.Match(output.ToString(), "Report ERROR " + typeof(RemoteTests).FullName + ".RemoteReporting_SendsSevereMessagesAndFailedOcrReadings: reported error \\(log context: \\d+ characters from \"(.*)\"\\)").Groups[1].Value;
                 Assert.Contains(firstLine, LogFiles.Read(Tracer.TraceFilePath).Split('\n'));
                 Assert.StartsWith("Streaminator: ^", firstLine);

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -55,10 +56,24 @@ namespace GALDARIO.Utilities.Tests
             string otherFolder = Directory.CreateDirectory(Path.Combine(folder, "keep.me")).FullName;
             Directory.SetLastWriteTime(oldSession, DateTime.Now.AddDays(-31));
             Directory.SetLastWriteTime(otherFolder, DateTime.Now.AddDays(-31));
+            // A session started under a culture with other month names is found as well.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
+            try
+            {
+                Tracer.StartSession(folder, "russian", LogFiles.Configuration(folder));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            string russianSession = Tracer.SessionPath;
+            Directory.SetLastWriteTime(russianSession, DateTime.Now.AddDays(-31));
 
             Tracer.StartSession(folder, "cleanup", LogFiles.Configuration(folder, "DeleteLogsOlderThanDays=30"));
 
             Assert.False(Directory.Exists(oldSession));
+            Assert.False(Directory.Exists(russianSession));
             Assert.True(Directory.Exists(otherFolder));
             Assert.True(Directory.Exists(Tracer.SessionPath));
         }
@@ -104,6 +119,33 @@ namespace GALDARIO.Utilities.Tests
             Tracer.EndSession();
             Tracer.Write(Tracer.TraceLevel.ERROR, "after the end");
             Assert.DoesNotContain("after the end", LogFiles.WaitFor(Tracer.TraceFilePath, t => t.Contains("after the end"), 2));
+
+            // Messages still queued when a session ends go to the next session's log, none lost.
+            // A message is queued at the end only now and then, so this runs a few rounds.
+            for (int round = 0; round < 5; round++)
+            {
+                Tracer.StartSession(folder, "ending", LogFiles.Configuration(folder));
+                bool writing = true;
+                Thread writer = new Thread(() =>
+                {
+                    for (int i = 0; writing; i++)
+                        Tracer.Write(Tracer.TraceLevel.INFO, "Queued.Component", "queued " + round + "." + i + ".", "Write", 1, "Module", 1, 1, "Writer");
+                });
+                writer.Start();
+                LogFiles.WaitFor(Tracer.TraceFilePath, "queued " + round + ".100.");
+                Tracer.EndSession();
+                writing = false;
+                writer.Join();
+            }
+            Tracer.StartSession(folder, "next", LogFiles.Configuration(folder));
+            Tracer.Write(Tracer.TraceLevel.INFO, "next session");
+            LogFiles.WaitFor(Tracer.TraceFilePath, "next session");
+            string logs = string.Concat(Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Select(LogFiles.Read));
+            for (int round = 0; round < 5; round++)
+            {
+                int[] queued = Regex.Matches(logs, "queued " + round + @"\.(\d+)\.").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).Distinct().ToArray();
+                Assert.Equal(queued.Max() + 1, queued.Length);
+            }
         }
 
         [Fact]

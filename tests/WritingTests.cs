@@ -103,7 +103,7 @@ namespace GALDARIO.Utilities.Tests
         private static void WithParameters(int count, string text, double ratio)
         {
             // A value whose type is not the parameter's own is left out; a count that differs
-            // from the method's parameters writes nothing.
+            // from the method's parameters writes the message alone.
             object[] values = text == "mismatch" ? new object[] { count } : new object[] { count, text, (float)ratio };
             Tracer.Write(Tracer.TraceLevel.INFO, "with parameters", values);
         }
