@@ -27,6 +27,7 @@ namespace GALDARIO.Utilities
         private const string TRACER_LOG_FILE_NAME = "Tracer.log";
         private const string EXTENSION_NAME = ".log";
         private const string DEFAULT_OWNER = "Streaminator";
+        private const string REMOTE_REPORTING_THREAD_NAME = "Remote Reporting Worker";
         #region Constructors
         /// <summary>
         /// Private Constructor
@@ -369,7 +370,7 @@ namespace GALDARIO.Utilities
                 {
                     // utilizing RemoteReporting
                     remoteReportingInitialized = true;
-                    Thread initializingThread = new Thread(InitializeRemoteReporting) {Name = "Remote Reporting Worker", IsBackground = true};
+                    Thread initializingThread = new Thread(InitializeRemoteReporting) {Name = REMOTE_REPORTING_THREAD_NAME, IsBackground = true};
                     initializingThread.Start();
                 }
 
@@ -729,7 +730,7 @@ namespace GALDARIO.Utilities
 
             //print to remote reporting, leaving out the reporting thread's own messages, which
             //would otherwise be reported in an endless loop
-            if (remoteReportingActive && Thread.CurrentThread.Name != "Remote Reporting Worker")
+            if (remoteReportingActive && Thread.CurrentThread.Name != REMOTE_REPORTING_THREAD_NAME)
             {
                 TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = (TracerDataSet.RemoteReportingOptionsRow)tracerDataSet.RemoteReportingOptions.Rows[0];
 
@@ -954,11 +955,7 @@ namespace GALDARIO.Utilities
                             "        " + DateTime.Now.ToString() + " Application: " + applicationName + " Version: " + version + " Trace Level: " + traceLevel + Environment.NewLine +
                             "        ---------------------------------------------------------------------------------------" + Environment.NewLine;
 
-            lock (writeLockObj)
-            {
-                System.Diagnostics.Trace.WriteLine(message);
-                currentLineNumber += countLines(message);
-            }
+            WriteExtrnalBlock(message);
         }
 
         private static int countLines(string message)
