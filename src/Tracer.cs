@@ -1026,21 +1026,21 @@ namespace GALDARIO.Utilities
             // the log line.
             StackTrace stackTrace = new StackTrace(1, true);
 
-            StackFrame rc = null;
+            StackFrame frame = null;
             for (int i = 0; i<stackTrace.FrameCount; i++)
             {
-                rc = stackTrace.GetFrame(i);
-                string methodName = rc.GetMethod().ReflectedType.FullName;
+                frame = stackTrace.GetFrame(i);
+                string typeName = frame.GetMethod().ReflectedType.FullName;
                 // For calls routed through the Log.Logger wrapper, the frame two above it is
                 // reported as the real caller.
-                if (methodName.Equals("Log.Logger") && stackTrace.FrameCount > (i + 2))
+                if (typeName.Equals("Log.Logger") && stackTrace.FrameCount > (i + 2))
                     return stackTrace.GetFrame(i + 2);
 
                 // This skips every frame whose type name contains "Tracer" anywhere, including in
                 // a caller's namespace. If every frame matches, the result is null and Write drops
                 // the message.
-                if (!methodName.Contains("Tracer"))
-                    return rc;
+                if (!typeName.Contains("Tracer"))
+                    return frame;
             }
 
             return null;
@@ -1187,8 +1187,8 @@ namespace GALDARIO.Utilities
         {
             try
             {
-                string filNameWithoutExtension = Path.GetFileNameWithoutExtension(name);
-                string fileNumber = filNameWithoutExtension.Substring(filNameWithoutExtension.LastIndexOf('.') + 1);
+                string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(name);
+                string fileNumber = fileNameWithoutExtension.Substring(fileNameWithoutExtension.LastIndexOf('.') + 1);
                 return int.Parse(fileNumber);
             }
             catch
@@ -1315,11 +1315,11 @@ namespace GALDARIO.Utilities
                                     // line has no '!', the Substring length goes negative and
                                     // throws. That exception escapes the loop, because only a
                                     // finally block surrounds it.
-                                    decimal temp = decimal.Parse(line.Substring(line.IndexOf('^') + 1, line.IndexOf('!') - line.IndexOf('^') - 1).Split(' ').First());
+                                    decimal lineDate = decimal.Parse(line.Substring(line.IndexOf('^') + 1, line.IndexOf('!') - line.IndexOf('^') - 1).Split(' ').First());
                                     // The single '&' evaluates both range comparisons. The first
                                     // in-range timestamp seen before any other timestamped line
                                     // copies the whole file and stops reading it.
-                                    if (!startFound &&  temp > startLogDate & temp < endLogDate)
+                                    if (!startFound &&  lineDate > startLogDate & lineDate < endLogDate)
                                     {
                                         string sessionLogFile = GenerateSessionFileName(file, fileIndexer);
                                         File.Copy(file, System.IO.Path.Combine(saveToDir, sessionLogFile));
@@ -1329,7 +1329,7 @@ namespace GALDARIO.Utilities
                                     // set startFound. Lines buffered before the first timestamp
                                     // are written out ahead of the current line, then every later
                                     // line is appended without further checks.
-                                    if (startFound && temp > startLogDate & temp < endLogDate)
+                                    if (startFound && lineDate > startLogDate & lineDate < endLogDate)
                                     {
                                         string sessionLogFile = GenerateSessionFileName(file, fileIndexer);
                                         nextLogFile = new StreamWriter(System.IO.Path.Combine(saveToDir, sessionLogFile), true);
@@ -1379,13 +1379,13 @@ namespace GALDARIO.Utilities
             FileInfo fileInfo = new FileInfo(file);
             string sessionFileName;
 
-            int stam;
+            int number;
             var splittedName = fileInfo.Name.Split('.');
-            if (splittedName.Any(s => int.TryParse(s, out stam)))
+            if (splittedName.Any(s => int.TryParse(s, out number)))
             {
                 // Numeric dot-parts, such as the roll index, are dropped and fileIndexer is put in
                 // their place, before the extension.
-                sessionFileName = string.Format("{0}.{1}.{2}", Path.GetFileNameWithoutExtension(string.Join(".", fileInfo.Name.Split('.').Where(s => !int.TryParse(s, out stam)).ToArray())), fileIndexer.ToString(), fileInfo.Extension);
+                sessionFileName = string.Format("{0}.{1}.{2}", Path.GetFileNameWithoutExtension(string.Join(".", fileInfo.Name.Split('.').Where(s => !int.TryParse(s, out number)).ToArray())), fileIndexer.ToString(), fileInfo.Extension);
 
             }
             else
