@@ -100,7 +100,7 @@ namespace GALDARIO.Utilities
 
                 // A dueTime of 0 fires the first sample at once. The period comes from the first
                 // options row and is in milliseconds.
-                performanceCountersTimer = new System.Threading.Timer(performanceCountersTimerCallback, new object(), 0, ((TracerDataSet.PerformanceCountersOptionsRow)tracerDataSet.PerformanceCountersOptions.Rows[0]).SamplingPeriod);
+                performanceCountersTimer = new System.Threading.Timer(performanceCountersTimerCallback, new object(), 0, tracerDataSet.PerformanceCountersOptions[0].SamplingPeriod);
             }
             catch (Exception ex)
             {
@@ -180,7 +180,7 @@ namespace GALDARIO.Utilities
         {
             // These Writes go to the log only: Write reports no message of this thread.
             Write(TraceLevel.INFO, "entered");
-            TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = (TracerDataSet.RemoteReportingOptionsRow)tracerDataSet.RemoteReportingOptions.Rows[0];
+            TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = tracerDataSet.RemoteReportingOptions[0];
 
             Ping pingSender = new Ping();
             PingOptions options = new PingOptions();
@@ -332,13 +332,11 @@ namespace GALDARIO.Utilities
                 applicationVersion = Assembly.GetCallingAssembly().GetName(false).Version.ToString();
 
                 AppDataBasePath = path;
-                string filePath = path;
-
-                System.IO.Directory.CreateDirectory(filePath);
+                System.IO.Directory.CreateDirectory(path);
 
                 // Session folders are named by local time plus process ID, so concurrent processes
                 // never collide. DeleteOldLogFiles parses this same format in the same culture.
-                SessionPath = Path.Combine(filePath, DateTime.Now.ToString("MMM-dd HH.mm.ss.fff", CultureInfo.InvariantCulture) + "." + Process.GetCurrentProcess().Id);
+                SessionPath = Path.Combine(path, DateTime.Now.ToString("MMM-dd HH.mm.ss.fff", CultureInfo.InvariantCulture) + "." + Process.GetCurrentProcess().Id);
                 
                 System.IO.Directory.CreateDirectory(SessionPath);
                 
@@ -347,7 +345,7 @@ namespace GALDARIO.Utilities
                 LoadConfigoration(configurationFilePath);
                 // This runs after the configuration is loaded because the retention days come from
                 // it. The new, empty session folder counts as recent and is kept.
-                DeleteOldLogFiles(filePath);
+                DeleteOldLogFiles(path);
 
                 // Up to ten attempts one second apart wait out a log file briefly locked by
                 // another process.
@@ -356,7 +354,7 @@ namespace GALDARIO.Utilities
                     if (AddTraceListener())
                     {
                         initialized = true;
-                        WriteLogHeader(logName, applicationVersion, tracerDataSet.TracingOptions[0].Level.ToString());
+                        WriteLogHeader(logName, applicationVersion, tracerDataSet.TracingOptions[0].Level);
                         break;
                     }
                     Thread.Sleep(1000);
@@ -715,8 +713,7 @@ namespace GALDARIO.Utilities
                 return;
 
             DateTime now = DateTime.Now;
-            decimal galdarioUtcNow = ToGaldarioUtcDate(now);
-            string GALDARIODate = galdarioUtcNow.ToString();
+            string GALDARIODate = ToGaldarioUtcDate(now).ToString();
             string traceString = owner + ": ^" + GALDARIODate + " (" + now.ToString("dd'/'MMM'/'yy H:mm:ss:fff") + ") !" +
                                 traceLevel.ToString() + " -" + component + " <p:" + processId + " t:" + threadId + " T:" + threadName +
                                 " M:" + moduleName + " F:" + functionName + " L:" + lineNumber + ">" + message;
@@ -732,7 +729,7 @@ namespace GALDARIO.Utilities
             //would otherwise be reported in an endless loop
             if (remoteReportingActive && Thread.CurrentThread.Name != REMOTE_REPORTING_THREAD_NAME)
             {
-                TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = (TracerDataSet.RemoteReportingOptionsRow)tracerDataSet.RemoteReportingOptions.Rows[0];
+                TracerDataSet.RemoteReportingOptionsRow remoteReportingOptions = tracerDataSet.RemoteReportingOptions[0];
 
                 TraceLevel reportOverLevel = (TraceLevel)Enum.Parse(typeof(TraceLevel),
                                                                     remoteReportingOptions.ReportOverLevel, true);
@@ -931,7 +928,7 @@ namespace GALDARIO.Utilities
             }
             catch (Exception exception)
             {
-                WriteTracerLog("failed to add trace listener", exception); ;
+                WriteTracerLog("failed to add trace listener", exception);
                 return false;
             }
         }
@@ -960,11 +957,10 @@ namespace GALDARIO.Utilities
 
         private static int countLines(string message)
         {
-            char[] chars = message.ToCharArray();
             // The count starts at 1 because Trace.WriteLine adds a final line. Each '\n' inside
             // the message adds one line.
             int lines = 1;
-            foreach (char c in chars)
+            foreach (char c in message)
             {
                 if (c == '\n') lines++;
             }
@@ -1012,7 +1008,7 @@ namespace GALDARIO.Utilities
                 {
                     // Like the other parses, this one ignores case, as AdjustLegacyTraceLevels
                     // keeps lowercase level names.
-                    tracingLevel = (TraceLevel)Enum.Parse(typeof(TraceLevel), row.Level.ToString(), true);
+                    tracingLevel = (TraceLevel)Enum.Parse(typeof(TraceLevel), row.Level, true);
                     return;
                 }
             }
@@ -1233,12 +1229,10 @@ namespace GALDARIO.Utilities
                     {
                         // The first NextValue on a counter usually returns 0, because rate
                         // counters need two samples. The value is truncated to int.
-                        int data = (int)pc.NextValue();
-                        string value = data.ToString();
-                        performanceCountersReadings.Append(pc.CounterName + ", " + value + ", ");
+                        performanceCountersReadings.Append(pc.CounterName + ", " + (int)pc.NextValue() + ", ");
                     }
                 }
-                int maxFileSize = ((TracerDataSet.PerformanceCountersOptionsRow)tracerDataSet.PerformanceCountersOptions.Rows[0]).MaxFileSize;
+                int maxFileSize = tracerDataSet.PerformanceCountersOptions[0].MaxFileSize;
 
                 using (StreamWriter sw = new StreamWriter(performanceCountersFile, true))
                 {
@@ -1385,11 +1379,11 @@ namespace GALDARIO.Utilities
             {
                 // Numeric dot-parts, such as the roll index, are dropped and fileIndexer is put in
                 // their place, before the extension.
-                sessionFileName = string.Format("{0}.{1}.{2}", Path.GetFileNameWithoutExtension(string.Join(".", fileInfo.Name.Split('.').Where(s => !int.TryParse(s, out number)).ToArray())), fileIndexer.ToString(), fileInfo.Extension);
+                sessionFileName = string.Format("{0}.{1}.{2}", Path.GetFileNameWithoutExtension(string.Join(".", splittedName.Where(s => !int.TryParse(s, out number)).ToArray())), fileIndexer.ToString(), fileInfo.Extension);
 
             }
             else
-                sessionFileName = string.Format("{0}.{1}.{2}", string.Join(".", fileInfo.Name.Split('.')).Remove(fileInfo.Name.Length - fileInfo.Extension.Length), fileIndexer.ToString(), fileInfo.Extension);
+                sessionFileName = string.Format("{0}.{1}.{2}", fileInfo.Name.Remove(fileInfo.Name.Length - fileInfo.Extension.Length), fileIndexer.ToString(), fileInfo.Extension);
 
             // The extension already starts with a dot, so the format leaves a doubled dot that
             // this collapses.
@@ -1406,7 +1400,7 @@ namespace GALDARIO.Utilities
             // decimal.Parse below also uses the current culture. With a fixed "." the parse would
             // fail or misread the value on cultures that use ",".
             string separator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-            return decimal.Parse(((t / 0x989680L) + separator + ((t % 0x989680L) / 10L).ToString("D6")));
+            return decimal.Parse(((t / TimeSpan.TicksPerSecond) + separator + ((t % TimeSpan.TicksPerSecond) / 10L).ToString("D6")));
         }
 
         #endregion
