@@ -206,22 +206,22 @@ namespace GALDARIO.Utilities
             if (!initialized)
                 return;
 
-            XmlElement messageElement = xmlDocument.CreateElement("Snapshot");
+            XmlElement snapshotElement = xmlDocument.CreateElement("Snapshot");
             XmlAttribute traceLevelAttribute = xmlDocument.CreateAttribute("traceLevel");
             traceLevelAttribute.Value = traceLevel.ToString();
-            messageElement.Attributes.Append(traceLevelAttribute);
+            snapshotElement.Attributes.Append(traceLevelAttribute);
 
-            XmlAttribute textAttribute = xmlDocument.CreateAttribute("fileName");
-            textAttribute.Value = fileName;
-            messageElement.Attributes.Append(textAttribute);
+            XmlAttribute fileNameAttribute = xmlDocument.CreateAttribute("fileName");
+            fileNameAttribute.Value = fileName;
+            snapshotElement.Attributes.Append(fileNameAttribute);
 
             XmlAttribute lineAttribute = xmlDocument.CreateAttribute("line");
             lineAttribute.Value = line.ToString();
-            messageElement.Attributes.Append(lineAttribute);
+            snapshotElement.Attributes.Append(lineAttribute);
 
-            SetTimeAttributes(messageElement, string.Empty);
+            SetTimeAttributes(snapshotElement, string.Empty);
 
-            currentNode.AppendChild(messageElement); 
+            currentNode.AppendChild(snapshotElement); 
         }
 
         public static void StartStep(string message, int line)
@@ -281,13 +281,13 @@ namespace GALDARIO.Utilities
             // EndStep therefore never climbs above TestFlow.
             if (currentNode.Name != "Step") return;
 
-            XmlAttribute textAttribute = xmlDocument.CreateAttribute("stepResult");
-            textAttribute.Value = result.ToString();
-            currentNode.Attributes.Append(textAttribute);
+            XmlAttribute resultAttribute = xmlDocument.CreateAttribute("stepResult");
+            resultAttribute.Value = result.ToString();
+            currentNode.Attributes.Append(resultAttribute);
 
-            XmlAttribute attribute_keepExtended = xmlDocument.CreateAttribute("keepexpanded");
-            attribute_keepExtended.Value = keepExtended.ToString().ToLower();
-            currentNode.Attributes.Append(attribute_keepExtended);
+            XmlAttribute keepExpandedAttribute = xmlDocument.CreateAttribute("keepexpanded");
+            keepExpandedAttribute.Value = keepExtended.ToString().ToLower();
+            currentNode.Attributes.Append(keepExpandedAttribute);
 
             SetTimeAttributes(currentNode as XmlElement, "end");
             
@@ -360,14 +360,14 @@ namespace GALDARIO.Utilities
             System.Text.RegularExpressions.Match match = this.regex.Match(message);
             if (!match.Success) return;
             string levelString = match.Groups["LEVEL"].Value;
-            Tracer.TraceLevel mLevel;
+            Tracer.TraceLevel level;
             try
             {
                 // Enum.Parse throws on a level name that is not in Tracer.TraceLevel. The catch
                 // below then drops the line.
-                mLevel = (Tracer.TraceLevel)Enum.Parse(typeof(Tracer.TraceLevel), levelString);
+                level = (Tracer.TraceLevel)Enum.Parse(typeof(Tracer.TraceLevel), levelString);
                 // Only levels whose enum value is not above PARAMS reach the console.
-                if (mLevel > Tracer.TraceLevel.PARAMS)
+                if (level > Tracer.TraceLevel.PARAMS)
                         return;
             }
             catch
@@ -386,7 +386,7 @@ namespace GALDARIO.Utilities
             ConsoleColor color = System.Console.ForegroundColor;
             try
             {
-                switch (mLevel)
+                switch (level)
                 {
                     case Tracer.TraceLevel.FATAL:
                         Console.ForegroundColor = ConsoleColor.DarkRed;
