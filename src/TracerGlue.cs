@@ -26,7 +26,7 @@ namespace GALDARIO.Utilities
 
         public void StartSession(string path, string logName)
         {
-            // Session context is passed as an empty string.
+            // The configuration path is passed empty, so StartSession uses the file beside this assembly.
             Tracer.StartSession(path, logName, "");
         }
 

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GALDARIO.Utilities.Tests
 {
-    /// <summary>Job 9: the test-flow XML, its stylesheet and LineTime.</summary>
+    /// <summary>The test-flow XML, its stylesheet and LineTime.</summary>
     public class FlowTests
     {
         private static string RunFlow()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GALDARIO.Utilities.Tests
 {
-    /// <summary>Job 10: GaldarioListener shows the tracer's severe lines on the console.</summary>
+    /// <summary>GaldarioListener shows the tracer's severe lines on the console.</summary>
     public class ListenerTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GALDARIO.Utilities.Tests
 {
-    /// <summary>Jobs 7 and 11: remote reporting and the client, against the stand-in service.</summary>
+    /// <summary>Remote reporting and the client, against the stand-in service.</summary>
     public class RemoteTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GALDARIO.Utilities.Tests
 {
-    /// <summary>Jobs 1, 3, 4 and 5: session start, rolling, ClearLog/EndSession and GetLog.</summary>
+    /// <summary>Session start, rolling, ClearLog/EndSession and GetLog.</summary>
     public class SessionTests
     {
         [Fact]

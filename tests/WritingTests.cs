@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GALDARIO.Utilities.Tests
 {
-    /// <summary>Job 2: the Write overloads and the level filters.</summary>
+    /// <summary>The Write overloads and the level filters.</summary>
     public class WritingTests
     {
         [Fact]
