@@ -591,9 +591,8 @@ namespace GALDARIO.Utilities
                 return;
             }
 
-            // Frame 1 is the method that called this overload directly.
-            System.Reflection.MethodInfo info = new StackTrace().GetFrame(1).GetMethod() as System.Reflection.MethodInfo;
             var methodParametersString = "Method parameters - ";
+            // Frame 1 is the method that called this overload directly.
             System.Reflection.ParameterInfo[] parametersInfo = new StackTrace().GetFrame(1).GetMethod().GetParameters();
 
 
@@ -1253,19 +1252,19 @@ namespace GALDARIO.Utilities
                 return;
             
             //Get all active Trace files.
-            var filesTagged = GetTraceFiles();
+            var traceFiles = GetTraceFiles();
             //Remove old Tracer.logs
-            var oldTracer = filesTagged.FirstOrDefault(f => f.EndsWith(TRACER_LOG_FILE_NAME));
+            var oldTracer = traceFiles.FirstOrDefault(f => f.EndsWith(TRACER_LOG_FILE_NAME));
             // Tracer.log does not match name + "*.log" unless the log name is a prefix of
             // "Tracer". Remove with null is harmless when nothing was found.
-            filesTagged.Remove(oldTracer);
+            traceFiles.Remove(oldTracer);
             
             //Reverse file paths from most recent Creation to oldest
-            filesTagged = filesTagged.OrderByDescending(f => new FileInfo(f).CreationTime).ToList();
+            traceFiles = traceFiles.OrderByDescending(f => new FileInfo(f).CreationTime).ToList();
             
             //Move the most recent file to the end of the list
-            filesTagged.Add(filesTagged[0]);
-            filesTagged.RemoveAt(0);
+            traceFiles.Add(traceFiles[0]);
+            traceFiles.RemoveAt(0);
 
             string savedLogPath = System.IO.Path.Combine(saveToDir, string.Format("ServerLog{0}-{1}.log", start.ToString("dd-MMM-yyyy HH.mm.ss"), end.ToString("dd-MMM-yyyy HH.mm.ss")));
             
@@ -1277,10 +1276,10 @@ namespace GALDARIO.Utilities
             // so parsed values can be compared with startLogDate and endLogDate.
             Regex rgx = new Regex(@"\w*\:\040{1}\^\d{10}\.\d{6}");
 
-            List<string> readFromPosition = new List<string>();
+            List<string> linesBeforeStamp = new List<string>();
 
             int fileIndexer = 0;
-            foreach (string file in filesTagged)
+            foreach (string file in traceFiles)
             {
                 fileIndexer++;
                 try
@@ -1328,11 +1327,11 @@ namespace GALDARIO.Utilities
                                         string sessionLogFile = GenerateSessionFileName(file, fileIndexer);
                                         nextLogFile = new StreamWriter(System.IO.Path.Combine(saveToDir, sessionLogFile), true);
                                         startFound = true;
-                                        foreach (var l in readFromPosition)
+                                        foreach (var l in linesBeforeStamp)
                                         {
                                             nextLogFile.WriteLine(l);
                                         }
-                                        readFromPosition.Clear();
+                                        linesBeforeStamp.Clear();
                                         nextLogFile.WriteLine(line);
                                     }
                                     // This is set after every timestamped line, so untimestamped
@@ -1344,7 +1343,7 @@ namespace GALDARIO.Utilities
                                     // Lines before the first timestamp are kept so they can
                                     // precede the extracted range. The buffer lives across files,
                                     // so leftovers from one file can be written into the next.
-                                    readFromPosition.Add(line);
+                                    linesBeforeStamp.Add(line);
                                 }
                             }
                         }
@@ -1357,12 +1356,12 @@ namespace GALDARIO.Utilities
                 }
                 finally
                 {
-                    foreach (string file2 in filesTagged)
+                    foreach (string traceFile in traceFiles)
                     {
                         // The ".copy" files are removed after each source file is processed, not
                         // only at the end.
-                        if (File.Exists(file2 + ".copy"))
-                            File.Delete(file2 + ".copy");
+                        if (File.Exists(traceFile + ".copy"))
+                            File.Delete(traceFile + ".copy");
                     }
                 }
             }
